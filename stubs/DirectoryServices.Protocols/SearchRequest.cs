@@ -9,8 +9,6 @@ namespace System.DirectoryServices.Protocols
 {
 	public enum SearchScope
 	{
-		Base = 0,
-		OneLevel = 1,
 		Subtree = 2
 	}
 
@@ -27,9 +25,9 @@ namespace System.DirectoryServices.Protocols
 			Scope = searchScope;
 		}
 
-		public string DistinguishedName { get; set; }
-		public string Filter { get; set; }
-		public SearchScope Scope { get; set; }
+		public string DistinguishedName { get; }
+		public string Filter { get; }
+		public SearchScope Scope { get; }
 		public List<PageResultRequestControl> Controls { get; } = new List<PageResultRequestControl>();
 	}
 
@@ -41,7 +39,7 @@ namespace System.DirectoryServices.Protocols
 			PageSize = pageSize;
 		}
 
-		public int PageSize { get; set; }
+		public int PageSize { get; }
 
 		internal NovellLdap.LdapControl ToLdapControl()
 		{
