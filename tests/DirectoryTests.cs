@@ -35,6 +35,7 @@ namespace Tests
 		public void GroupsAreListed()
 		{
 			Connect();
+			// Two groups are more than the stand-in's size limit of 1 for a search without paging.
 			var groups = Engine.Instance.GetAllLdapGroups().OrderBy(g => g.Name).ToList();
 			Assert.Equal(new[] { "Sales", "Support" }, groups.Select(g => g.Name));
 			Assert.Equal("sales", groups[0].SamAccountName);

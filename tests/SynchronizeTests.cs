@@ -24,6 +24,8 @@ namespace Tests
 			var messages = new List<string>();
 			Engine.Instance.Synchronize(messages.Add);
 
+			// Four users are more than the stand-in's size limit of 1 for a search without paging.
+			Assert.Contains("4 users found in ldap", messages);
 			Assert.Equal("All done. " + expectedCounts, messages.Last());
 			return new NorvinixClient(server, null).EnumRecipients(group).ToDictionary(r => r.Name);
 		}

@@ -81,7 +81,15 @@ namespace LdapSynchronizationEngine
 			connection.AuthType = ldapAuthType;
 			// Binding here means every caller gets a connection that has already authenticated, or
 			// an exception.
-			connection.Bind(new NetworkCredential(ldapLogin, ldapPassword));
+			try
+			{
+				connection.Bind(new NetworkCredential(ldapLogin, ldapPassword));
+			}
+			catch
+			{
+				connection.Dispose();
+				throw;
+			}
 
 			return connection;
 		}
@@ -131,13 +139,21 @@ namespace LdapSynchronizationEngine
 				// Every object of class group under the base DN is returned, so each entry must
 				// carry name, samaccountname and distinguishedName or the LdapGroup constructor
 				// throws.
-				DirectoryRequest request = new SearchRequest(ldapBaseND, "(objectclass=group)", SearchScope.Subtree);
+				SearchRequest request = new SearchRequest(ldapBaseND, "(objectclass=group)", SearchScope.Subtree);
+				// Read page by page, so the server's size limit does not cap the groups.
+				PageResultRequestControl pageRequestControl = new PageResultRequestControl(1000);
+				request.Controls.Add(pageRequestControl);
 
-				SearchResponse response = (SearchResponse)connection.SendRequest(request);
-				foreach (SearchResultEntry userItem in response.Entries)
+				do
 				{
-					router.Add(new LdapGroup(userItem));
+					SearchResponse response = (SearchResponse)connection.SendRequest(request);
+					foreach (SearchResultEntry userItem in response.Entries)
+					{
+						router.Add(new LdapGroup(userItem));
+					}
+					pageRequestControl.Cookie = response.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie;
 				}
+				while (pageRequestControl.Cookie?.Length > 0);
 			}
 
 			return router;
@@ -161,27 +177,34 @@ namespace LdapSynchronizationEngine
 			return router;
 		}
 
-		private IEnumerable<LdapUser> GetUsersFromLdapFilter(string filter, int pageSize)
+		private IEnumerable<LdapUser> GetUsersFromLdapFilter(string filter, int pageSize, bool allPages = false)
 		{
 			var router = new List<LdapUser>();
 
 			using (var connection = CreateLdapConnection())
 			{
 				SearchRequest request = new SearchRequest(ldapBaseND, filter, SearchScope.Subtree);
+				PageResultRequestControl pageRequestControl = new PageResultRequestControl(pageSize);
 				// Zero or less sends no paging control, so the server's own size limit caps the
 				// result.
 				if (pageSize > 0)
 				{
 					// Configure paging        
-					PageResultRequestControl pageRequestControl = new PageResultRequestControl(pageSize);
 					request.Controls.Add(pageRequestControl);
 				}
 
-				SearchResponse response = (SearchResponse)connection.SendRequest(request);
-				foreach (SearchResultEntry userItem in response.Entries)
+				do
 				{
-					router.Add(new LdapUser(userItem));
+					SearchResponse response = (SearchResponse)connection.SendRequest(request);
+					foreach (SearchResultEntry userItem in response.Entries)
+					{
+						router.Add(new LdapUser(userItem));
+					}
+					// With allPages, each next page is asked for with the server's cookie, until it
+					// sends an empty one.
+					pageRequestControl.Cookie = response.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie;
 				}
+				while (allPages && pageRequestControl.Cookie?.Length > 0);
 			}
 
 			return router;
@@ -252,8 +275,9 @@ namespace LdapSynchronizationEngine
 			messageCallback?.Invoke(string.Format("{0} recipients found in group '{1}'", recipients.Count(), norvinixGroup.Name));
 
 			messageCallback?.Invoke("Search for users in ldap...");
-			// The whole filter result is fetched with no paging control.
-			var ldapUsers = GetUsersFromLdapFilter(ldapFilter, 0);
+			// The whole filter result is fetched page by page, so the server's size limit does not
+			// cap it.
+			var ldapUsers = GetUsersFromLdapFilter(ldapFilter, 1000, true);
 			messageCallback?.Invoke(string.Format("{0} users found in ldap", ldapUsers.Count()));
 
 			foreach (var user in ldapUsers)

@@ -18,6 +18,7 @@ namespace TelroNex
         private readonly string norvinixPassword;
         private readonly string ldapPassword;
         private Timer timer;
+        private readonly object runLock = new object();
         private readonly TraceSource traceSource;
 
         public SynchronizationService(TraceSource traceSource)
@@ -45,19 +46,28 @@ namespace TelroNex
 
         /// <summary>
         /// Runs on a thread-pool thread; connection settings are applied again on every tick before
-        /// synchronizing.
+        /// synchronizing. A tick that comes while the last run still goes on is skipped.
         /// </summary>
         private void TimerCallback(object state)
         {
-            Engine.Instance.SetLdapConnectionParams(config.LdapServer, config.LdapPort, config.LdapLogin, ldapPassword,
-                config.LdapAuthType, config.LdapSsl, config.LdapBaseDN);
-            Engine.Instance.SetNorvinixConnectionParams(config.NorvinixServer, config.NorvinixLogin, norvinixPassword);
-            Engine.Instance.SetLdapFilter(config.LdapFilter);
-            Engine.Instance.SetNorvinixGroup(config.NorvinixGroup);
-            Engine.Instance.Synchronize((string message) =>
+            if (!Monitor.TryEnter(runLock))
+                return;
+            try
             {
-                traceSource.TraceEvent(TraceEventType.Information, 8, "Synchronize Engine: " + message);
-            });
+                Engine.Instance.SetLdapConnectionParams(config.LdapServer, config.LdapPort, config.LdapLogin, ldapPassword,
+                    config.LdapAuthType, config.LdapSsl, config.LdapBaseDN);
+                Engine.Instance.SetNorvinixConnectionParams(config.NorvinixServer, config.NorvinixLogin, norvinixPassword);
+                Engine.Instance.SetLdapFilter(config.LdapFilter);
+                Engine.Instance.SetNorvinixGroup(config.NorvinixGroup);
+                Engine.Instance.Synchronize((string message) =>
+                {
+                    traceSource.TraceEvent(TraceEventType.Information, 8, "Synchronize Engine: " + message);
+                });
+            }
+            finally
+            {
+                Monitor.Exit(runLock);
+            }
         }
 
         public void Start(string[] args)

@@ -79,7 +79,8 @@ namespace System.DirectoryServices.Protocols
 		public DirectoryResponse SendRequest(DirectoryRequest request)
 		{
 			SearchRequest search = (SearchRequest)request;
-			NovellLdap.LdapSearchConstraints constraints = new NovellLdap.LdapSearchConstraints();
+			// No size limit of the client's own (Novell's default is 1000), as with the framework's SearchRequest.
+			NovellLdap.LdapSearchConstraints constraints = new NovellLdap.LdapSearchConstraints { MaxResults = 0 };
 			constraints.setControls(search.Controls.Select(c => c.ToLdapControl()).ToArray());
 			NovellLdap.LdapSearchResults results = connection.Search(search.DistinguishedName, (int)search.Scope, search.Filter, null, false, constraints);
 
@@ -87,6 +88,13 @@ namespace System.DirectoryServices.Protocols
 			while (results.hasMore())
 			{
 				response.Entries.Add(new SearchResultEntry(results.next()));
+			}
+			foreach (NovellLdap.LdapControl control in results.ResponseControls ?? new NovellLdap.LdapControl[0])
+			{
+				if (control.ID == PageResultRequestControl.Oid)
+				{
+					response.Controls.Add(new PageResultResponseControl(control));
+				}
 			}
 			return response;
 		}

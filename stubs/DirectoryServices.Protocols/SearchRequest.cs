@@ -31,9 +31,14 @@ namespace System.DirectoryServices.Protocols
 		public List<PageResultRequestControl> Controls { get; } = new List<PageResultRequestControl>();
 	}
 
-	/// <summary>The paged-results control: the server answers with one page of this size.</summary>
+	/// <summary>
+	/// The paged-results control: the server answers with one page of this size, the one after the
+	/// page whose cookie this holds (none for the first page).
+	/// </summary>
 	public class PageResultRequestControl
 	{
+		internal const string Oid = "1.2.840.113556.1.4.319";
+
 		public PageResultRequestControl(int pageSize)
 		{
 			PageSize = pageSize;
@@ -41,12 +46,27 @@ namespace System.DirectoryServices.Protocols
 
 		public int PageSize { get; }
 
+		public byte[] Cookie { get; set; }
+
 		internal NovellLdap.LdapControl ToLdapControl()
 		{
-			// realSearchControlValue ::= SEQUENCE { size INTEGER, cookie OCTET STRING }, empty cookie for the first page.
-			Asn1Sequence value = new Asn1Sequence(new Asn1Object[] { new Asn1Integer(PageSize), new Asn1OctetString(string.Empty) }, 2);
-			return new NovellLdap.LdapControl("1.2.840.113556.1.4.319", true, value.getEncoding(new LBEREncoder()));
+			// realSearchControlValue ::= SEQUENCE { size INTEGER, cookie OCTET STRING }
+			sbyte[] cookie = Array.ConvertAll(Cookie ?? new byte[0], b => unchecked((sbyte)b));
+			Asn1Sequence value = new Asn1Sequence(new Asn1Object[] { new Asn1Integer(PageSize), new Asn1OctetString(cookie) }, 2);
+			return new NovellLdap.LdapControl(Oid, true, value.getEncoding(new LBEREncoder()));
 		}
+	}
+
+	/// <summary>The server's paged-results answer: the cookie for the next page, empty after the last.</summary>
+	public class PageResultResponseControl
+	{
+		internal PageResultResponseControl(NovellLdap.LdapControl control)
+		{
+			Asn1Sequence value = (Asn1Sequence)new LBERDecoder().decode(control.getValue());
+			Cookie = Array.ConvertAll(((Asn1OctetString)value.get_Renamed(1)).byteValue(), b => unchecked((byte)b));
+		}
+
+		public byte[] Cookie { get; }
 	}
 
 	public abstract class DirectoryResponse
@@ -56,6 +76,7 @@ namespace System.DirectoryServices.Protocols
 	public class SearchResponse : DirectoryResponse
 	{
 		public List<SearchResultEntry> Entries { get; } = new List<SearchResultEntry>();
+		public List<PageResultResponseControl> Controls { get; } = new List<PageResultResponseControl>();
 	}
 
 	public class SearchResultEntry
