@@ -30,7 +30,7 @@ namespace LdapSynchronizationEngine
 
 		private string ldapServer;
 		private int ldapPort;
-		private string ldapBaseND;
+		private string ldapBaseDN;
 		private string ldapLogin;
 		private string ldapPassword;
 		private bool ldapSsl;
@@ -101,7 +101,7 @@ namespace LdapSynchronizationEngine
 			ldapLogin = login;
 			ldapPassword = password;
 			ldapSsl = useSsl;
-			ldapBaseND = baseDN;
+			ldapBaseDN = baseDN;
 			ldapAuthType = authType;
 
 			// Opens and binds a throwaway connection only to check the new settings; the fields
@@ -131,7 +131,7 @@ namespace LdapSynchronizationEngine
 
 		public IEnumerable<LdapGroup> GetAllLdapGroups()
 		{
-			List<LdapGroup> router = new List<LdapGroup>();
+			List<LdapGroup> result = new List<LdapGroup>();
 
 			using (var connection = CreateLdapConnection())
 			{
@@ -139,7 +139,7 @@ namespace LdapSynchronizationEngine
 				// Every object of class group under the base DN is returned, so each entry must
 				// carry name, samaccountname and distinguishedName or the LdapGroup constructor
 				// throws.
-				SearchRequest request = new SearchRequest(ldapBaseND, "(objectclass=group)", SearchScope.Subtree);
+				SearchRequest request = new SearchRequest(ldapBaseDN, "(objectclass=group)", SearchScope.Subtree);
 				// Read page by page, so the server's size limit does not cap the groups.
 				PageResultRequestControl pageRequestControl = new PageResultRequestControl(1000);
 				request.Controls.Add(pageRequestControl);
@@ -147,16 +147,16 @@ namespace LdapSynchronizationEngine
 				do
 				{
 					SearchResponse response = (SearchResponse)connection.SendRequest(request);
-					foreach (SearchResultEntry userItem in response.Entries)
+					foreach (SearchResultEntry groupItem in response.Entries)
 					{
-						router.Add(new LdapGroup(userItem));
+						result.Add(new LdapGroup(groupItem));
 					}
 					pageRequestControl.Cookie = response.Controls.OfType<PageResultResponseControl>().FirstOrDefault()?.Cookie;
 				}
 				while (pageRequestControl.Cookie?.Length > 0);
 			}
 
-			return router;
+			return result;
 		}
 
 		public void SetLdapFilter(string filter)
@@ -166,24 +166,24 @@ namespace LdapSynchronizationEngine
 
 		public IEnumerable<string> TestLdapFilter(string filter)
 		{
-			List<string> router = new List<string>();
+			List<string> result = new List<string>();
 			// A page size of 10 keeps a filter test small; only the first response page is read.
 			foreach (var user in GetUsersFromLdapFilter(filter, 10))
 			{
 				string strPhone = string.IsNullOrEmpty(user.Phone) ? "not set" : (user.IsValidPhone ? user.Phone : "not valid");
-				router.Add(string.Format("Name: '{0}' EMail: '{1}' Phone: '{2}'", user.Name, user.Mail, strPhone));
+				result.Add(string.Format("Name: '{0}' EMail: '{1}' Phone: '{2}'", user.Name, user.Mail, strPhone));
 			}
 
-			return router;
+			return result;
 		}
 
 		private IEnumerable<LdapUser> GetUsersFromLdapFilter(string filter, int pageSize, bool allPages = false)
 		{
-			var router = new List<LdapUser>();
+			var result = new List<LdapUser>();
 
 			using (var connection = CreateLdapConnection())
 			{
-				SearchRequest request = new SearchRequest(ldapBaseND, filter, SearchScope.Subtree);
+				SearchRequest request = new SearchRequest(ldapBaseDN, filter, SearchScope.Subtree);
 				PageResultRequestControl pageRequestControl = new PageResultRequestControl(pageSize);
 				// Zero or less sends no paging control, so the server's own size limit caps the
 				// result.
@@ -198,7 +198,7 @@ namespace LdapSynchronizationEngine
 					SearchResponse response = (SearchResponse)connection.SendRequest(request);
 					foreach (SearchResultEntry userItem in response.Entries)
 					{
-						router.Add(new LdapUser(userItem));
+						result.Add(new LdapUser(userItem));
 					}
 					// With allPages, each next page is asked for with the server's cookie, until it
 					// sends an empty one.
@@ -207,7 +207,7 @@ namespace LdapSynchronizationEngine
 				while (allPages && pageRequestControl.Cookie?.Length > 0);
 			}
 
-			return router;
+			return result;
 		}
 
 		public string GetConfigurationText()
@@ -379,7 +379,7 @@ namespace LdapSynchronizationEngine
 				LdapLogin = this.ldapLogin,
 				LdapServer = this.ldapServer,
 				LdapPort = this.ldapPort,
-				LdapBaseDN = ldapBaseND,
+				LdapBaseDN = ldapBaseDN,
 				LdapSsl = ldapSsl,
 				LdapAuthType = ldapAuthType,
 				NorvinixGroup = this.norvinixGroup,
