@@ -99,9 +99,18 @@ namespace System.DirectoryServices.Protocols
 			return response;
 		}
 
+		/// <summary>
+		/// Novell's Disconnect sends the unbind, then aborts its reader thread, which races with that
+		/// thread ending by itself when the server closes the connection: Mono can crash, or Disconnect
+		/// throws a NullReferenceException. So only the unbind is sent: the server closes the
+		/// connection, and the reader thread ends by itself and closes the socket.
+		/// </summary>
 		public void Dispose()
 		{
-			connection.Disconnect();
+			if (connection.Connected)
+			{
+				connection.SendRequest(new NovellLdap.LdapUnbindRequest(null), null);
+			}
 		}
 	}
 }
