@@ -61,7 +61,7 @@ namespace LdapSynchronizationEngine
                     return false;
                 }
 
-                return this.Phone.Count(C => char.IsDigit(C)) >= 3;
+                return this.Phone.Count(char.IsDigit) >= 3;
             }
         }
 

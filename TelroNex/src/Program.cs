@@ -172,7 +172,7 @@ namespace TelroNex
             serviceInstaller.StartType = ServiceStartMode.Automatic;
 
             //must be the same as what was set in Service's constructor
-            serviceInstaller.ServiceName = "TelroNex";
+            serviceInstaller.ServiceName = Program.ServiceName;
 
             this.Installers.Add(serviceProcessInstaller);
             this.Installers.Add(serviceInstaller);
